@@ -80,8 +80,11 @@ public sealed class ApiClient : IDisposable
     public Task LogoutAsync(CancellationToken ct = default) =>
         SendAsync(HttpMethod.Post, "api/desktop/logout", null, auth: true, ct);
 
-    public Task HeartbeatAsync(CancellationToken ct = default) =>
-        SendAsync(HttpMethod.Post, "api/desktop/heartbeat", null, auth: true, ct);
+    public async Task HeartbeatAsync(CancellationToken ct = default)
+    {
+        var res = await SendAsync(HttpMethod.Post, "api/desktop/heartbeat", null, auth: true, ct);
+        await EnsureOkAsync(res, ct);
+    }
 
     public async Task<ContactsPayload> GetContactsAsync(CancellationToken ct = default)
     {

@@ -51,13 +51,13 @@ public sealed class AppUpdateService : IDisposable
             return UpdateCheckResult.None(CurrentVersion);
 
         return new UpdateCheckResult(
-            currentVersion: CurrentVersion,
-            latestVersion: payload.Version!,
-            url: payload.Url!,
-            sha256: payload.Sha256,
-            notes: payload.Notes,
-            mandatory: payload.Mandatory,
-            available: true);
+            CurrentVersion: CurrentVersion,
+            LatestVersion: payload.Version!,
+            Url: payload.Url!,
+            Sha256: payload.Sha256,
+            Notes: payload.Notes,
+            Mandatory: payload.Mandatory,
+            Available: true);
     }
 
     public async Task ApplyAsync(UpdateCheckResult update, IProgress<string>? progress = null, CancellationToken ct = default)

@@ -41,6 +41,9 @@ public sealed class SessionStore
     public string? Email { get; private set; }
     public string? DisplayName { get; private set; }
 
+    /// <summary>A token and an account id are loaded, the rule TryLoad applies to a saved file.</summary>
+    public bool HasSession => !string.IsNullOrWhiteSpace(Token) && AccountId is { } id && id != Guid.Empty;
+
     public void Save(string token, Guid accountId, string? email, string? displayName)
     {
         Token = token;

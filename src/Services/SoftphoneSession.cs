@@ -107,7 +107,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
         });
         // Eviction stops the session without waiting and raises Ended at once, so Ended can arrive
         // before teardown finishes.
-        _hub.On<JsonElement>("removedFromRoom", _ =>
+        _hub.On<JsonElement>("removedFromRoom", payload =>
         {
             RaiseStatus("Отключены от комнаты");
             _ = StopInternalAsync();

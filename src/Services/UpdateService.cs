@@ -1,5 +1,5 @@
 /*
- * Types describing an update check: VersionManifest holds the fields of a published version, all
+ * Types describing an update check: UpdateManifest holds the fields of a published version, all
  * optional, and UpdateCheckResult is the outcome the app reports.
  */
 namespace Valnetix.Desktop.Services;
@@ -22,7 +22,7 @@ public sealed record UpdateCheckResult(
 }
 
 /// <summary>Метаданные опубликованной версии.</summary>
-internal sealed class VersionManifest
+internal sealed class UpdateManifest
 {
     public bool Available { get; set; }
     public string? Version { get; set; }
