@@ -31,6 +31,8 @@ public partial class MainWindow : Window
     private bool _subscribed;
     /// <summary>Set while PresenceBox is filled from the site, so that filling it sends nothing.</summary>
     private bool _settingPresence;
+    /// <summary>Set while the contact list is refilled, so that the passing selection changes keep the chat.</summary>
+    private bool _reloadingContacts;
     private bool _loggingOut;
 
     public MainWindow()
@@ -113,9 +115,12 @@ public partial class MainWindow : Window
         var payload = await App.Services.Api.GetContactsAsync();
         var selected = SelectedContacts().Select(c => c.AccountId).ToHashSet();
         _contacts = payload.Contacts;
+        _reloadingContacts = true;
         ContactsList.ItemsSource = _contacts;
         foreach (var c in _contacts.Where(c => selected.Contains(c.AccountId)))
             ContactsList.SelectedItems.Add(c);
+        _reloadingContacts = false;
+        ShowSelectedChat();
         ShowRequests(payload.Requests);
     }
 
@@ -186,6 +191,13 @@ public partial class MainWindow : Window
     // ----- Chat -----
 
     private void Contacts_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (!_reloadingContacts)
+            ShowSelectedChat();
+    }
+
+    /// <summary>Opens the chat of the one selected contact; it stays as it is while that contact stays selected.</summary>
+    private void ShowSelectedChat()
     {
         var selected = SelectedContacts();
         Guid? peer = selected.Count == 1 ? selected[0].AccountId : null;
@@ -409,8 +421,9 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            OpenInBrowser(meetingUrl);
             window.ShowStatus($"Звонок открыт в браузере ({ex.Message}).");
+            try { OpenInBrowser(meetingUrl); }
+            catch (Exception browserError) { window.ShowStatus($"Откройте вручную: {meetingUrl} ({browserError.Message})"); }
         }
     }
 
