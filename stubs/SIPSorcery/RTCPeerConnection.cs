@@ -106,12 +106,12 @@ public sealed class RTCPeerConnection
     private RTCSessionDescriptionInit? _remote;
     private UdpClient? _socket;
     private IPEndPoint? _answered;
+    private RTCPeerConnectionState _state = RTCPeerConnectionState.connecting;
 
     /// <summary>ICE servers are kept only to honour the constructor: nothing is sent to them.</summary>
     public RTCPeerConnection(RTCConfiguration? configuration) { }
 
     public RTCSignalingState signalingState { get; private set; } = RTCSignalingState.stable;
-    public RTCPeerConnectionState connectionState { get; private set; } = RTCPeerConnectionState.connecting;
 
     public event Action<List<AudioFormat>>? OnAudioFormatsNegotiated;
     public event Action<RTCIceCandidate>? onicecandidate;
@@ -242,9 +242,9 @@ public sealed class RTCPeerConnection
 
     private void SetState(RTCPeerConnectionState state)
     {
-        if (connectionState == state)
+        if (_state == state)
             return;
-        connectionState = state;
+        _state = state;
         onconnectionstatechange?.Invoke(state);
     }
 
