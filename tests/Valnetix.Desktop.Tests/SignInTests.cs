@@ -24,7 +24,8 @@ public sealed class SignInTests(SiteFixture site)
         Assert.Equal(result.Account!.Id, reloaded.AccountId);
         Assert.Equal(email.Split('@')[0], reloaded.DisplayName);
 
-        var wrong = await Assert.ThrowsAsync<ApiException>(() => site.NewUser().Api.LoginAsync(email, "other"));
+        await using var other = site.NewUser();
+        var wrong = await Assert.ThrowsAsync<ApiException>(() => other.Api.LoginAsync(email, "other"));
         Assert.Equal(401, wrong.StatusCode);
         Assert.Equal("Неверный email или пароль.", wrong.Message);
     }
