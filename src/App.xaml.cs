@@ -112,6 +112,7 @@ public partial class App : Application
             await Services.Api.HeartbeatAsync();
             // Autostart is refreshed only after the server accepted the saved session.
             AutostartService.EnsureEnabledAndRefreshPath();
+            Services.Tray.RebuildMenu();
         }
         catch (ApiException ex) when (ex.StatusCode == 401)
         {

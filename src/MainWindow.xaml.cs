@@ -107,8 +107,6 @@ public partial class MainWindow : Window
 
     private void OnCheckUpdatesRequested() => Dispatcher.InvokeAsync(() => CheckUpdatesAsync(trayAsked: true));
 
-    // ----- Contacts and presence -----
-
     /// <summary>Reloads contacts and requests, keeping the selected contacts selected.</summary>
     private async Task LoadContactsAsync()
     {
@@ -188,8 +186,6 @@ public partial class MainWindow : Window
         Run(async () => ShowPresence((await App.Services.Api.SetPresenceAsync(status)).Status));
     }
 
-    // ----- Chat -----
-
     private void Contacts_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!_reloadingContacts)
@@ -228,11 +224,11 @@ public partial class MainWindow : Window
 
     private void Send_Click(object sender, RoutedEventArgs e) => Run(async () =>
     {
-        var text = ChatInput.Text.Trim();
+        var text = ChatBox.Text.Trim();
         if (_chatPeer is not { } peer || text.Length == 0)
             return;
         var message = await App.Services.Api.SendMessageAsync(peer, text);
-        ChatInput.Clear();
+        ChatBox.Clear();
         if (_chatPeer == peer)
             AppendMessage(message);
     });
@@ -248,8 +244,6 @@ public partial class MainWindow : Window
         var author = _contacts.FirstOrDefault(c => c.AccountId == m.FromAccountId)?.DisplayName ?? "Новое сообщение";
         App.Services.Tray.ShowBalloon(author, m.Body);
     });
-
-    // ----- Calls -----
 
     private bool CallUnderWay => _outgoing is not null || _answering is not null || _activeCall is not null;
 
@@ -268,23 +262,32 @@ public partial class MainWindow : Window
             return;
         }
 
+        // Disabled while the request runs, so a second click cannot place a second call.
+        CallButton.IsEnabled = false;
         Run(async () =>
         {
-            if (selected.Count == 1)
+            try
             {
-                // SoftphoneSession runs mesh rooms only.
-                var call = await App.Services.Api.StartCallAsync(selected[0].AccountId, "mesh");
-                _outgoing = (call, selected[0]);
-                RingingText.Text = $"Звоним: {selected[0].DisplayName}…";
-                RingingPanel.Visibility = Visibility.Visible;
-                return;
-            }
+                if (selected.Count == 1)
+                {
+                    // SoftphoneSession runs mesh rooms only.
+                    var call = await App.Services.Api.StartCallAsync(selected[0].AccountId, "mesh");
+                    _outgoing = (call, selected[0]);
+                    RingingText.Text = $"Звоним: {selected[0].DisplayName}…";
+                    RingingPanel.Visibility = Visibility.Visible;
+                    return;
+                }
 
-            var group = await App.Services.Api.StartGroupCallAsync(selected.Select(c => c.AccountId).ToList(), "mesh");
-            var names = group.Calls.Select(l => l.Callee?.DisplayName ?? "Участник")
-                .Concat(group.Offline.Select(o => (o.DisplayName ?? o.Email) + " · оффлайн"));
-            OpenActiveCall("Групповой звонок", "", OwnerLink(group.MeetingUrl, group.ShareUrl, group.OwnerToken),
-                names, group.Calls.Select(l => l.CallId));
+                var group = await App.Services.Api.StartGroupCallAsync(selected.Select(c => c.AccountId).ToList(), "mesh");
+                var names = group.Calls.Select(l => l.Callee?.DisplayName ?? "Участник")
+                    .Concat(group.Offline.Select(o => (o.DisplayName ?? o.Email) + " · оффлайн"));
+                OpenActiveCall("Групповой звонок", "", OwnerLink(group.MeetingUrl, group.ShareUrl, group.OwnerToken),
+                    names, group.Calls.Select(l => l.CallId));
+            }
+            finally
+            {
+                CallButton.IsEnabled = true;
+            }
         });
     }
 
@@ -421,13 +424,14 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            // Hung up or cancelled while connecting: the room has been left, so nothing opens.
+            if (_activeCall != window)
+                return;
             window.ShowStatus($"Звонок открыт в браузере ({ex.Message}).");
             try { OpenInBrowser(meetingUrl); }
             catch (Exception browserError) { window.ShowStatus($"Откройте вручную: {meetingUrl} ({browserError.Message})"); }
         }
     }
-
-    // ----- Conferences -----
 
     private void Conference_Click(object sender, RoutedEventArgs e)
     {
@@ -465,8 +469,6 @@ public partial class MainWindow : Window
     private static void OpenInBrowser(string url) =>
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
-    // ----- Updates -----
-
     /// <summary>
     /// Offers a newer version and installs it on Yes; the app then exits, since apply-update.cmd
     /// waits for the exe to end before it copies.
@@ -494,8 +496,6 @@ public partial class MainWindow : Window
             SetStatus("Обновление: " + ex.Message);
         }
     }
-
-    // ----- Window and session -----
 
     protected override void OnClosing(CancelEventArgs e)
     {

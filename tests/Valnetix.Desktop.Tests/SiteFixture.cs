@@ -22,7 +22,7 @@ public sealed class SiteFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         Directory.CreateDirectory(UpdatesDir);
         _site = Valnetix.Site.StandInSite.Create(["--urls", "http://127.0.0.1:0", "--Updates", UpdatesDir]);
         await _site.StartAsync();
