@@ -2,10 +2,11 @@
  * Runs one voice call: it joins a room over a SignalR hub, then keeps one WebRTC peer connection
  * per other participant and relays offers, answers and ICE candidates through the hub. StartAsync
  * must finish Join and InitAudio before it builds the peers, because EnsurePeerAsync reads the
- * shared AudioEncoder. Microphone PCM is collected into 20 ms frames, optionally gated,
- * Opus-encoded once and sent to every peer. Received RTP audio is decoded with the same encoder
- * under _audioGate and queued into one mono NAudio playback buffer. Status and peer-list events
- * are always marshalled to the WPF dispatcher, so handlers run on the UI thread.
+ * shared AudioEncoder; peerJoined and signal messages wait until it has. Microphone PCM is
+ * collected into 20 ms frames, optionally gated, Opus-encoded once and sent to every peer. Each
+ * peer's RTP audio is decoded by that peer's own encoder under _audioGate into that peer's mono
+ * NAudio buffer, and the speaker plays the mix of those buffers. Status and peer-list events are
+ * always marshalled to the WPF dispatcher, so handlers run on the UI thread.
  */
 namespace Valnetix.Desktop.Services;
 
@@ -13,6 +14,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using SIPSorcery.Media;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
@@ -37,10 +39,17 @@ public sealed class SoftphoneSession : IAsyncDisposable
     private AudioFormat? _sendFormat;
     private WaveInEvent? _mic;
     private WaveOutEvent? _speaker;
-    private BufferedWaveProvider? _playbackBuffer;
+    /// <summary>Mixes the peers' playback buffers for the speaker.</summary>
+    private MixingSampleProvider? _mixer;
     /// <summary>
-    /// Serialises every use of _audioEncoder and _micPending across the capture thread, the RTP
-    /// receive callbacks and teardown, so a frame never runs on an encoder that is being disposed.
+    /// Completed once StartAsync has handled the Join answer (the id, InitAudio and the peers), so
+    /// that peerJoined and signal messages arriving earlier wait for it before they touch _peers.
+    /// </summary>
+    private TaskCompletionSource _joined = new();
+    /// <summary>
+    /// Serialises every use of _audioEncoder, the peers' decoders and _micPending across the
+    /// capture thread, the RTP receive callbacks and teardown, so a frame never runs on an encoder
+    /// that is being disposed.
     /// </summary>
     private readonly object _audioGate = new();
     private string? _selfId;
@@ -96,6 +105,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
 
         // Handlers are registered before the hub starts, so no message sent right after connecting
         // is missed; async ones are fire-and-forget so the hub's receive loop is not blocked.
+        _joined = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         _hub.On<JsonElement>("peerJoined", info =>
         {
             _ = OnPeerJoinedAsync(info);
@@ -170,6 +180,8 @@ public sealed class SoftphoneSession : IAsyncDisposable
                 await EnsurePeerAsync(p, ice, weAreCaller);
             }
         }
+
+        _joined.TrySetResult();
 
         RaiseStatus("В звонке");
         RaisePeers();
@@ -259,26 +271,21 @@ public sealed class SoftphoneSession : IAsyncDisposable
         _speaker?.Stop();
         _speaker?.Dispose();
         _speaker = null;
-        _playbackBuffer = null;
+        _mixer = null;
         _selfId = null;
     }
 
     private void InitAudio()
     {
-        // One encoder instance serves both encoding and decoding for all peers, which is why it is
-        // guarded by _audioGate.
+        // This encoder serves the microphone only; each peer decodes with an encoder of its own.
         _audioEncoder = new AudioEncoder(false, true);
         _sendFormat = _audioEncoder.SupportedFormats.First(f => f.Codec == AudioCodecsEnum.OPUS);
 
-        // Playback is fixed at 48 kHz 16-bit mono; when full, new data is dropped rather than
-        // blocking the RTP thread.
-        _playbackBuffer = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, 1))
-        {
-            DiscardOnBufferOverflow = true,
-            BufferDuration = TimeSpan.FromSeconds(2),
-        };
+        // Playback is fixed at 48 kHz 16-bit mono; ReadFully keeps the speaker playing silence
+        // while no peer has an input in the mix.
+        _mixer = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 1)) { ReadFully = true };
         _speaker = new WaveOutEvent();
-        _speaker.Init(_playbackBuffer);
+        _speaker.Init(_mixer.ToWaveProvider16());
         _speaker.Play();
 
         try
@@ -403,6 +410,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
     {
         try
         {
+            await _joined.Task;
             // Participants who join later get a peer connection using only this one STUN server,
             // not the server list from the Join response.
             var ice = new List<RTCIceServer>
@@ -453,6 +461,8 @@ public sealed class SoftphoneSession : IAsyncDisposable
             return;
         }
 
+        _mixer?.AddMixerInput(peer.MixerInput);
+
         // Offers Opus only, and falls back to every supported format only if the encoder lists no
         // Opus.
         var audioFormats = _audioEncoder!.SupportedFormats.Where(f => f.Codec == AudioCodecsEnum.OPUS).ToList();
@@ -488,9 +498,9 @@ public sealed class SoftphoneSession : IAsyncDisposable
         };
         pc.OnRtpPacketReceived += (_, media, pkt) =>
         {
-            // Packets are dropped while deafened or after teardown has cleared the buffer or
+            // Packets are dropped while deafened or after teardown has cleared the mixer or
             // encoder.
-            if (_deafened || media != SDPMediaTypesEnum.audio || _playbackBuffer == null || _audioEncoder == null)
+            if (_deafened || media != SDPMediaTypesEnum.audio || _mixer == null || _audioEncoder == null)
                 return;
             try
             {
@@ -507,7 +517,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
                 short[] pcm;
                 lock (_audioGate)
                 {
-                    pcm = _audioEncoder.DecodeAudio(payload, format.Value);
+                    pcm = peer.Decoder.DecodeAudio(payload, format.Value);
                 }
 
                 if (pcm == null || pcm.Length == 0)
@@ -517,9 +527,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
                 var mono = ToPlaybackMono(pcm, format.Value.ChannelCount);
                 var bytes = new byte[mono.Length * 2];
                 Buffer.BlockCopy(mono, 0, bytes, 0, bytes.Length);
-                // All peers write into one buffer, so their audio is queued one after another
-                // rather than mixed.
-                _playbackBuffer.AddSamples(bytes, 0, bytes.Length);
+                peer.Playback.AddSamples(bytes, 0, bytes.Length);
             }
             catch { }
         };
@@ -588,6 +596,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
 
     private async Task OnSignalAsync(string fromId, JsonElement data)
     {
+        await _joined.Task;
         // Signals from an unknown sender create a peer with a placeholder name, since a signal can
         // arrive before peerJoined.
         if (!_peers.TryGetValue(fromId, out var peer))
@@ -668,6 +677,9 @@ public sealed class SoftphoneSession : IAsyncDisposable
         if (!_peers.TryRemove(id, out var peer))
             return;
         try { peer.Pc.Close("left"); } catch { }
+        _mixer?.RemoveMixerInput(peer.MixerInput);
+        lock (_audioGate)
+            peer.Decoder.Dispose();
     }
 
     private static List<RTCIceServer> ParseIceServers(JsonElement root)
@@ -726,7 +738,9 @@ public sealed class SoftphoneSession : IAsyncDisposable
 
     /// <summary>
     /// Per-participant state: Polite decides who yields in an offer collision, MakingOffer tracks
-    /// an offer in flight, and AudioFormat holds the format negotiated for decoding.
+    /// an offer in flight, and AudioFormat holds the format negotiated for decoding. Decoder keeps
+    /// the Opus state of this peer's stream alone, and Playback, capped at 2 s, is this peer's
+    /// input of the mixer; when full, new data is dropped rather than blocking the RTP thread.
     /// </summary>
     private sealed class MeshPeer
     {
@@ -736,6 +750,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
             Name = name;
             Pc = pc;
             Polite = polite;
+            MixerInput = Playback.ToSampleProvider();
         }
 
         public string Id { get; }
@@ -744,5 +759,12 @@ public sealed class SoftphoneSession : IAsyncDisposable
         public bool Polite { get; }
         public bool MakingOffer { get; set; }
         public AudioFormat? AudioFormat { get; set; }
+        public AudioEncoder Decoder { get; } = new(false, true);
+        public BufferedWaveProvider Playback { get; } = new(new WaveFormat(SampleRate, 16, 1))
+        {
+            DiscardOnBufferOverflow = true,
+            BufferDuration = TimeSpan.FromSeconds(2),
+        };
+        public ISampleProvider MixerInput { get; }
     }
 }

@@ -4,8 +4,10 @@
  * DTLS-SRTP. It is a plain direct transport between peers that can reach each other, as on a LAN.
  * The SDP carries the audio formats and the answer keeps those both sides have. Setting the local
  * description opens one UDP socket and raises a host candidate for each local IPv4 address; the
- * peer's candidates give the addresses to send to. Each encoded frame travels as one datagram, and
- * each datagram received is raised as audio. ICE servers are accepted and ignored.
+ * peer's candidates give the addresses to send to, and each gets an empty probe datagram as soon
+ * as it is known and the socket is open. The first datagram from the peer, probe or audio, fixes
+ * the one address used from then on. Each encoded frame travels as one datagram, and each datagram
+ * received but a probe is raised as audio. ICE servers are accepted and ignored.
  */
 using System.Net;
 using System.Net.NetworkInformation;
@@ -99,7 +101,7 @@ public sealed class RTPPacket(byte[] payload)
 public sealed class RTCPeerConnection
 {
     private readonly List<AudioFormat> _localFormats = new();
-    /// <summary>The peer's host candidates; every frame goes to each until one of them answers.</summary>
+    /// <summary>The peer's host candidates; every frame goes to each until a datagram comes from the peer.</summary>
     private readonly List<IPEndPoint> _remoteEndPoints = new();
     private readonly object _gate = new();
     private RTCSessionDescriptionInit? _local;
@@ -151,14 +153,16 @@ public sealed class RTCPeerConnection
         return SetDescriptionResultEnum.OK;
     }
 
-    /// <summary>Reads "candidate:… udp … ADDRESS PORT typ host" and records the address.</summary>
+    /// <summary>Reads "candidate:… udp … ADDRESS PORT typ host", records the address and probes it.</summary>
     public void addIceCandidate(RTCIceCandidateInit candidate)
     {
         var parts = (candidate.candidate ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length < 6 || !IPAddress.TryParse(parts[4], out var address) || !int.TryParse(parts[5], out var port))
             return;
+        var endPoint = new IPEndPoint(address, port);
         lock (_gate)
-            _remoteEndPoints.Add(new IPEndPoint(address, port));
+            _remoteEndPoints.Add(endPoint);
+        Probe(_socket, endPoint);
         SetState(RTCPeerConnectionState.connected);
     }
 
@@ -192,6 +196,11 @@ public sealed class RTCPeerConnection
         _socket = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
         var port = ((IPEndPoint)_socket.Client.LocalEndPoint!).Port;
         _ = ReceiveLoopAsync(_socket);
+        lock (_gate)
+        {
+            foreach (var endPoint in _remoteEndPoints)
+                Probe(_socket, endPoint);
+        }
 
         var addresses = NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == OperationalStatus.Up)
@@ -222,9 +231,19 @@ public sealed class RTCPeerConnection
             catch (SocketException) { return; }
 
             lock (_gate)
-                _answered = received.RemoteEndPoint;
-            OnRtpPacketReceived?.Invoke(received.RemoteEndPoint, SDPMediaTypesEnum.audio, new RTPPacket(received.Buffer));
+                _answered ??= received.RemoteEndPoint;
+            if (received.Buffer.Length > 0)
+                OnRtpPacketReceived?.Invoke(received.RemoteEndPoint, SDPMediaTypesEnum.audio, new RTPPacket(received.Buffer));
         }
+    }
+
+    /// <summary>
+    /// An empty datagram, so that the peer learns an address of this side even while it sends no
+    /// audio; nothing is sent before the socket is open.
+    /// </summary>
+    private static void Probe(UdpClient? socket, IPEndPoint target)
+    {
+        try { socket?.Send([], 0, target); } catch (SocketException) { }
     }
 
     private void RaiseNegotiated()
