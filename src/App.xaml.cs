@@ -202,11 +202,13 @@ public partial class App : Application
             return;
         }
 
-        // No such window is open, so the saved session decides which one to create.
+        // No such window is open, so the saved session decides which one to create; a main window
+        // starts its session as on resume.
         if (Services.Session.HasSession)
         {
             var main = new MainWindow();
             main.Show();
+            _ = main.StartSessionAsync();
             BringToFront(main);
             return;
         }

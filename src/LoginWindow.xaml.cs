@@ -220,13 +220,21 @@ public partial class LoginWindow : Window
 
     private async Task EnterMainAsync()
     {
-        // If StartSessionAsync throws, Close is skipped and the caller's catch shows the error
-        // while this window stays open.
+        // If StartSessionAsync throws, the main window is closed for good, Close is skipped and the
+        // caller's catch shows the error while this window stays open.
         AutostartService.EnsureEnabledAndRefreshPath();
         App.Services.Tray.RebuildMenu();
         var main = new MainWindow();
         main.Show();
-        await main.StartSessionAsync();
+        try
+        {
+            await main.StartSessionAsync();
+        }
+        catch
+        {
+            main.CloseForGood();
+            throw;
+        }
         Close();
     }
 }

@@ -510,6 +510,13 @@ public partial class MainWindow : Window
         base.OnClosing(e);
     }
 
+    /// <summary>Closes the window for good, as log-out does, rather than hiding it to the tray.</summary>
+    public void CloseForGood()
+    {
+        _loggingOut = true;
+        Close();
+    }
+
     private async void Logout_Click(object sender, RoutedEventArgs e)
     {
         try { await App.Services.Api.LogoutAsync(); } catch { /* сессия могла уже истечь */ }

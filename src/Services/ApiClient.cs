@@ -58,8 +58,7 @@ public sealed class ApiClient : IDisposable
     public async Task<WebLoginPoll> PollWebLoginAsync(string deviceCode, CancellationToken ct = default)
     {
         var res = await SendAsync(HttpMethod.Post, "api/desktop/auth/poll", new { deviceCode }, auth: false, ct);
-        var json = await res.Content.ReadAsStringAsync(ct);
-        var body = JsonSerializer.Deserialize<WebLoginPoll>(json, JsonOpts) ?? new WebLoginPoll { Status = "pending" };
+        var body = await ReadAsync<WebLoginPoll>(res, ct) ?? new WebLoginPoll { Status = res.IsSuccessStatusCode ? "pending" : null };
         if (res.StatusCode == System.Net.HttpStatusCode.Accepted)
             body.Status = "pending";
         if (!res.IsSuccessStatusCode &&
@@ -252,9 +251,17 @@ public sealed class ApiClient : IDisposable
         return await _http.SendAsync(req, ct);
     }
 
+    /// <summary>The body as T, or null when it is empty or no JSON, so that callers report the status.</summary>
     private static async Task<T?> ReadAsync<T>(HttpResponseMessage res, CancellationToken ct)
     {
-        return await JsonSerializer.DeserializeAsync<T>(await res.Content.ReadAsStreamAsync(ct), JsonOpts, ct);
+        try
+        {
+            return await JsonSerializer.DeserializeAsync<T>(await res.Content.ReadAsStreamAsync(ct), JsonOpts, ct);
+        }
+        catch (JsonException)
+        {
+            return default;
+        }
     }
 
     private static async Task<T> ReadRequiredAsync<T>(HttpResponseMessage res, CancellationToken ct)

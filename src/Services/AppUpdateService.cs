@@ -102,6 +102,8 @@ public sealed class AppUpdateService : IDisposable
 
         var lines = new System.Text.StringBuilder();
         lines.AppendLine("@echo off");
+        // cmd reads the lines after this one as UTF-8, so paths keep every character.
+        lines.AppendLine("chcp 65001 >nul");
         lines.AppendLine("setlocal");
         lines.AppendLine($"echo apply %DATE% %TIME%>>\"{EscapeCmdPath(logFile)}\"");
         lines.AppendLine("timeout /t 2 /nobreak >nul");
@@ -115,7 +117,7 @@ public sealed class AppUpdateService : IDisposable
         lines.AppendLine($"start \"\" \"{EscapeCmdPath(targetExe)}\"");
         lines.AppendLine("endlocal");
 
-        await File.WriteAllTextAsync(script, lines.ToString(), System.Text.Encoding.ASCII, ct);
+        await File.WriteAllTextAsync(script, lines.ToString(), new System.Text.UTF8Encoding(false), ct);
 
         progress?.Report("Перезапуск…");
         Process.Start(new ProcessStartInfo
@@ -168,9 +170,9 @@ public sealed class AppUpdateService : IDisposable
         return 0;
     }
 
-    /// <summary>Экранирование спецсимволов в путях .cmd.</summary>
+    /// <summary>Экранирование спецсимволов в путях .cmd: в кавычках особый только %.</summary>
     internal static string EscapeCmdPath(string path) =>
-        path.Replace("^", "^^").Replace("&", "^&").Replace("|", "^|");
+        path.Replace("%", "%%");
 
     public void Dispose() => _http.Dispose();
 }

@@ -41,7 +41,7 @@ public sealed class SoftphoneJoinInfo
 
         var uri = new Uri(origin);
         // The slug is the last path segment, "abc" in the example above.
-        var slug = uri.AbsolutePath.Trim('/').Split('/').LastOrDefault()
+        var slug = uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault()
                    ?? throw new InvalidOperationException("Нет slug комнаты.");
 
         return new SoftphoneJoinInfo

@@ -53,6 +53,8 @@ public sealed class SoftphoneSession : IAsyncDisposable
     /// </summary>
     private readonly object _audioGate = new();
     private string? _selfId;
+    /// <summary>The ICE servers of the Join answer, used for every peer, also those who join later.</summary>
+    private List<RTCIceServer> _iceServers = [];
     private bool _muted;
     private bool _deafened;
     private bool _noiseSuppression;
@@ -162,7 +164,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
         if (!string.Equals(mode, "mesh", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Native softphone сейчас работает только в mesh-комнатах.");
 
-        var ice = ParseIceServers(root);
+        var ice = _iceServers = ParseIceServers(root);
 
         // Must run before any EnsurePeerAsync call, which dereferences _audioEncoder to choose the
         // track formats.
@@ -411,14 +413,8 @@ public sealed class SoftphoneSession : IAsyncDisposable
         try
         {
             await _joined.Task;
-            // Participants who join later get a peer connection using only this one STUN server,
-            // not the server list from the Join response.
-            var ice = new List<RTCIceServer>
-            {
-                new() { urls = "stun:stun.cloudflare.com:3478" }
-            };
             var weAreCaller = string.CompareOrdinal(_selfId, info.GetProperty("id").GetString()) < 0;
-            await EnsurePeerAsync(info, ice, weAreCaller);
+            await EnsurePeerAsync(info, _iceServers, weAreCaller);
             RaisePeers();
         }
         catch (Exception ex)
@@ -603,7 +599,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
         {
             var dummy = JsonSerializer.SerializeToElement(new { id = fromId, name = "Участник" });
             await EnsurePeerAsync(dummy,
-                new List<RTCIceServer> { new() { urls = "stun:stun.cloudflare.com:3478" } },
+                _iceServers,
                 string.CompareOrdinal(_selfId, fromId) < 0);
             // The lookup is repeated because EnsurePeerAsync adds nothing for a blank or own id.
             if (!_peers.TryGetValue(fromId, out peer))

@@ -1,8 +1,10 @@
 /*
- * Sign-in jobs: password and browser sign-in, resuming a saved session, and how SessionStore keeps
- * the session on disk.
+ * Sign-in jobs: password and browser sign-in, resuming a saved session, how SessionStore keeps
+ * the session on disk, and answers whose body is no JSON, such as a proxy's error page.
  */
 using System.Net.Http;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Valnetix.Desktop.Services;
 using Xunit;
 
@@ -49,6 +51,30 @@ public sealed class SignInTests(SiteFixture site)
         var refused = await user.Api.StartWebLoginAsync();
         await SubmitAsync(browser, refused, "refuse");
         Assert.Equal("denied", (await user.Api.PollWebLoginAsync(refused.DeviceCode)).Status);
+    }
+
+    [Fact]
+    public async Task AnswerThatIsNoJson_GivesApiExceptionWithStatus_OrPollState()
+    {
+        // A proxy that answers with the status its first path segment names and an HTML page.
+        await using var proxy = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        proxy.Run(ctx =>
+        {
+            ctx.Response.StatusCode = int.Parse(ctx.Request.Path.Value!.Split('/')[1]);
+            return ctx.Response.WriteAsync("<html><body>proxy</body></html>");
+        });
+        await proxy.StartAsync();
+        ApiClient Behind(int status) => new(new AppConfig { SiteBaseUrl = $"{proxy.Urls.First()}/{status}" }, new SessionStore());
+
+        using var login = Behind(502);
+        var ex = await Assert.ThrowsAsync<ApiException>(() => login.LoginAsync("a@test.example", "secret"));
+        Assert.Equal(502, ex.StatusCode);
+
+        foreach (var (status, state) in new[] { (202, "pending"), (403, "denied"), (410, "expired") })
+        {
+            using var api = Behind(status);
+            Assert.Equal(state, (await api.PollWebLoginAsync("code")).Status);
+        }
     }
 
     private static async Task SubmitAsync(HttpClient browser, WebLoginStart start, string action)

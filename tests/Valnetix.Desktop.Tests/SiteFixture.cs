@@ -1,7 +1,7 @@
 /*
  * Starts the stand-in site in-process on a free loopback port for the whole test run, with its
  * updates folder and LocalApplicationData (XDG_DATA_HOME) in a temporary folder, so that no test
- * touches the user's files. SignInAsync joins a SessionStore, ApiClient and DesktopHubClient to
+ * touches the user's files; the latter's name is Cyrillic, as under a Russian user's profile. SignInAsync joins a SessionStore, ApiClient and DesktopHubClient to
  * that site as AppServices.Create does, and signs a new account in.
  */
 using Microsoft.AspNetCore.Builder;
@@ -22,7 +22,7 @@ public sealed class SiteFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "данные")).FullName);
         Directory.CreateDirectory(UpdatesDir);
         _site = Valnetix.Site.StandInSite.Create(["--urls", "http://127.0.0.1:0", "--Updates", UpdatesDir]);
         await _site.StartAsync();

@@ -1,7 +1,8 @@
 /*
  * Update jobs: CheckAsync against the site's update feed, the version rule it rests on, and
- * ApplyAsync refusing a download whose checksum differs.
+ * ApplyAsync refusing a download whose checksum differs or writing the restart script.
  */
+using System.ComponentModel;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Valnetix.Desktop.Services;
@@ -59,5 +60,21 @@ public sealed class UpdateTests(SiteFixture site) : IDisposable
 
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => updates.ApplyAsync(update));
         Assert.Equal("Контрольная сумма не совпала. Обновление отменено.", ex.Message);
+    }
+
+    [Fact]
+    public async Task Apply_WritesRestartScriptThatKeepsNonAsciiPaths()
+    {
+        using var updates = new AppUpdateService(site.Config);
+        Publish("2.0.0");
+        var update = await updates.CheckAsync();
+
+        // There is no cmd.exe here, so starting the written script fails.
+        try { await updates.ApplyAsync(update); }
+        catch (Win32Exception) { }
+
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "valnetix-desktop", "updates");
+        var script = await File.ReadAllTextAsync(Path.Combine(root, "apply-update.cmd"));
+        Assert.Contains(Path.Combine(root, "pending-2.0.0"), script);
     }
 }
