@@ -164,7 +164,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
         if (!string.Equals(mode, "mesh", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Native softphone сейчас работает только в mesh-комнатах.");
 
-        var ice = _iceServers = ParseIceServers(root);
+        _iceServers = ParseIceServers(root);
 
         // Must run before any EnsurePeerAsync call, which dereferences _audioEncoder to choose the
         // track formats.
@@ -179,7 +179,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
                 // gets polite = true; e.g. self "a1" against peer "b7" gives -1, so this side is
                 // polite.
                 bool weAreCaller = string.CompareOrdinal(_selfId, existingPeerId) < 0;
-                await EnsurePeerAsync(p, ice, weAreCaller);
+                await EnsurePeerAsync(p, _iceServers, weAreCaller);
             }
         }
 

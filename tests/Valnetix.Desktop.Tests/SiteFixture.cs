@@ -1,8 +1,9 @@
 /*
  * Starts the stand-in site in-process on a free loopback port for the whole test run, with its
  * updates folder and LocalApplicationData (XDG_DATA_HOME) in a temporary folder, so that no test
- * touches the user's files; the latter's name is Cyrillic, as under a Russian user's profile. SignInAsync joins a SessionStore, ApiClient and DesktopHubClient to
- * that site as AppServices.Create does, and signs a new account in.
+ * touches the user's files; the latter's name is Cyrillic, as under a Russian user's profile.
+ * SignInAsync joins a SessionStore, ApiClient and DesktopHubClient to that site as
+ * AppServices.Create does, and signs a new account in.
  */
 using Microsoft.AspNetCore.Builder;
 using Valnetix.Desktop.Services;
