@@ -242,7 +242,7 @@ public sealed class ApiClient : IDisposable
             if (string.IsNullOrWhiteSpace(_session.Token))
                 throw new ApiException("Нужен вход.", 401);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _session.Token);
-            req.Headers.TryAddWithoutValidation("X-Valnetix-Desktop-Token", _session.Token);
+            req.Headers.TryAddWithoutValidation(DesktopHeaders.Token, _session.Token);
         }
 
         if (body is not null)

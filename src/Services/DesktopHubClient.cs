@@ -70,7 +70,7 @@ public sealed class DesktopHubClient : IAsyncDisposable
                 // The provider rereads the token each time it is asked, but the header below
                 // copies the token once, when the connection is built.
                 opts.AccessTokenProvider = () => Task.FromResult<string?>(_session.Token);
-                opts.Headers["X-Valnetix-Desktop-Token"] = _session.Token!;
+                opts.Headers[DesktopHeaders.Token] = _session.Token!;
             })
             .WithAutomaticReconnect()
             .Build();
