@@ -78,41 +78,41 @@ public sealed class DesktopHubClient : IAsyncDisposable
         // Handlers are registered before StartAsync so no push that arrives right after connecting
         // is missed. Each one deserializes the raw JSON with case-insensitive names and drops
         // payloads that come out null.
-        _hub.On<System.Text.Json.JsonElement>("IncomingCall", payload =>
+        _hub.On<JsonElement>("IncomingCall", payload =>
         {
             var evt = payload.Deserialize<IncomingCallEvent>(JsonOpts());
             if (evt != null) IncomingCall?.Invoke(evt);
         });
 
-        _hub.On<System.Text.Json.JsonElement>("CallAccepted", payload =>
+        _hub.On<JsonElement>("CallAccepted", payload =>
         {
             var evt = payload.Deserialize<CallLifecycleEvent>(JsonOpts());
             if (evt != null) CallAccepted?.Invoke(evt);
         });
 
-        _hub.On<System.Text.Json.JsonElement>("CallCancelled", payload =>
+        _hub.On<JsonElement>("CallCancelled", payload =>
         {
             var evt = payload.Deserialize<CallLifecycleEvent>(JsonOpts());
             if (evt != null) CallCancelled?.Invoke(evt);
         });
 
         // Both contact pushes ignore their payload and raise the same parameterless event.
-        _hub.On<System.Text.Json.JsonElement>("ContactRequest", _ => ContactChanged?.Invoke());
-        _hub.On<System.Text.Json.JsonElement>("ContactAccepted", _ => ContactChanged?.Invoke());
+        _hub.On<JsonElement>("ContactRequest", _ => ContactChanged?.Invoke());
+        _hub.On<JsonElement>("ContactAccepted", _ => ContactChanged?.Invoke());
 
-        _hub.On<System.Text.Json.JsonElement>("PresenceChanged", payload =>
+        _hub.On<JsonElement>("PresenceChanged", payload =>
         {
             var evt = payload.Deserialize<PresenceChangedEvent>(JsonOpts());
             if (evt != null) PresenceChanged?.Invoke(evt);
         });
 
-        _hub.On<System.Text.Json.JsonElement>("DesktopUpdateAvailable", payload =>
+        _hub.On<JsonElement>("DesktopUpdateAvailable", payload =>
         {
             var evt = payload.Deserialize<DesktopUpdateAvailableEvent>(JsonOpts());
             if (evt != null) UpdateAvailable?.Invoke(evt);
         });
 
-        _hub.On<System.Text.Json.JsonElement>("DesktopChatMessage", payload =>
+        _hub.On<JsonElement>("DesktopChatMessage", payload =>
         {
             var evt = payload.Deserialize<ChatMessageDto>(JsonOpts());
             if (evt != null) ChatMessage?.Invoke(evt);
@@ -167,7 +167,7 @@ public sealed class DesktopHubClient : IAsyncDisposable
         }
     }
 
-    private static System.Text.Json.JsonSerializerOptions JsonOpts() =>
+    private static JsonSerializerOptions JsonOpts() =>
         new() { PropertyNameCaseInsensitive = true };
 
     public async ValueTask DisposeAsync()
