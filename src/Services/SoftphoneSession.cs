@@ -80,7 +80,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
     /// </summary>
     private readonly List<short> _micPending = new(FrameSamples);
 
-    /// <summary>Инициализация сессии SoftphoneSession.</summary>
+    /// <summary>Status, peer-list and Ended events are raised through this dispatcher.</summary>
     public SoftphoneSession(System.Windows.Threading.Dispatcher dispatcher) => _dispatcher = dispatcher;
 
     /// <summary>
@@ -91,7 +91,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
     public bool Deafened => _deafened;
     public bool NoiseSuppressionEnabled => _noiseSuppression;
 
-    /// <summary>Асинхронно выполняет StartAsync в контексте SoftphoneSession.</summary>
+    /// <summary>Joins the room of the link and connects to everyone already in it.</summary>
     public async Task StartAsync(SoftphoneJoinInfo join, CancellationToken ct = default)
     {
         // Stopping first lets StartAsync be called again on a live session; mute, deafen and gate
@@ -178,8 +178,8 @@ public sealed class SoftphoneSession : IAsyncDisposable
                 // Both sides compare ids with the same ordinal rule, so exactly one of each pair
                 // gets polite = true; e.g. self "a1" against peer "b7" gives -1, so this side is
                 // polite.
-                bool weAreCaller = string.CompareOrdinal(_selfId, existingPeerId) < 0;
-                await EnsurePeerAsync(p, _iceServers, weAreCaller);
+                bool polite = string.CompareOrdinal(_selfId, existingPeerId) < 0;
+                await EnsurePeerAsync(p, _iceServers, polite);
             }
         }
 
@@ -189,7 +189,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
         RaisePeers();
     }
 
-    /// <summary>Асинхронно выполняет SetMutedAsync в контексте SoftphoneSession.</summary>
+    /// <summary>Stops or resumes sending the microphone and tells the room.</summary>
     public async Task SetMutedAsync(bool muted)
     {
         // The flag is set before the hub call, so OnMicData stops sending at once even if the
@@ -217,7 +217,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
         RaiseStatus(enabled ? "Шумодав вкл" : "Шумодав выкл");
     }
 
-    /// <summary>Асинхронно выполняет SetScreenSharingAsync в контексте SoftphoneSession.</summary>
+    /// <summary>Tells the room whether the screen is shared.</summary>
     public async Task SetScreenSharingAsync(bool sharing)
     {
         // Only reports the flag to the hub; no video is sent by this class.
@@ -226,7 +226,7 @@ public sealed class SoftphoneSession : IAsyncDisposable
         RaiseStatus(sharing ? "Демонстрация экрана" : "В звонке");
     }
 
-    /// <summary>Асинхронно выполняет StopAsync в контексте SoftphoneSession.</summary>
+    /// <summary>Leaves the room, closes every peer and raises Ended.</summary>
     public async Task StopAsync()
     {
         await StopInternalAsync();
@@ -413,8 +413,8 @@ public sealed class SoftphoneSession : IAsyncDisposable
         try
         {
             await _joined.Task;
-            var weAreCaller = string.CompareOrdinal(_selfId, info.GetProperty("id").GetString()) < 0;
-            await EnsurePeerAsync(info, _iceServers, weAreCaller);
+            var polite = string.CompareOrdinal(_selfId, info.GetProperty("id").GetString()) < 0;
+            await EnsurePeerAsync(info, _iceServers, polite);
             RaisePeers();
         }
         catch (Exception ex)
