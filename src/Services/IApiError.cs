@@ -5,5 +5,5 @@ namespace Valnetix.Desktop.Services;
 
 public interface IApiError
 {
-    string Error { get; }
+    string? Error { get; }
 }

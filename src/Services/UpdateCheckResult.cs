@@ -9,8 +9,8 @@ public sealed record UpdateCheckResult(
     string CurrentVersion,
     string LatestVersion,
     string Url,
-    string Sha256,
-    string Notes,
+    string? Sha256,
+    string? Notes,
     bool Mandatory,
     bool Available)
 {
